@@ -69,9 +69,9 @@ internal static class CodeSignature
             return new Resultado(false, $"não foi possível ler quem assinou o arquivo ({err.Message})", null);
         }
 
-        // This is a substring match, not an exact one, and case is ignored, so any signer name
-        // containing PublisherSubject passes.
-        if (!editor.Contains(AgentConfig.PublisherSubject, StringComparison.OrdinalIgnoreCase))
+        // The whole signer name must equal PublisherSubject (case is ignored): a name that only
+        // contains it is another publisher.
+        if (!string.Equals(editor, AgentConfig.PublisherSubject, StringComparison.OrdinalIgnoreCase))
             return new Resultado(false, $"o arquivo está assinado por \"{editor}\", e não por \"{AgentConfig.PublisherSubject}\"", editor);
 
         return new Resultado(true, "assinatura conferida", editor);
@@ -164,8 +164,8 @@ internal static class CodeSignature
             // VERIFY wrote hWVTStateData into the block. It is read back so that CLOSE receives
             // the same state handle.
             close.dwStateAction = StateActionClose;
-            // fDeleteOld is true here, so the path string marshalled by the first copy is freed
-            // before the block is overwritten.
+            // WintrustData holds no string, so fDeleteOld frees nothing here; the path string
+            // marshalled into pFileInfo is freed in finally.
             Marshal.StructureToPtr(close, pData, true);
             WinVerifyTrust(nint.Zero, ref guid, pData);
 
@@ -182,6 +182,7 @@ internal static class CodeSignature
                 Marshal.FreeHGlobal(pData);
             // pFileInfo is allocated before the try, so it is always valid here. pData may still
             // be zero if the failure came earlier.
+            Marshal.DestroyStructure<WintrustFileInfo>(pFileInfo);
             Marshal.FreeHGlobal(pFileInfo);
         }
     }

@@ -22,11 +22,11 @@ sealed class RecorderClient : IAsyncDisposable
     public async Task ConnectAsync(string url, object startMessage)
     {
         await _ws.ConnectAsync(new Uri(url), CancellationToken.None);
+        // The start message is queued before _open lets Enqueue take frames and chats, so it goes
+        // out before any of them.
+        _queue.Writer.TryWrite((true, JsonSerializer.SerializeToUtf8Bytes(startMessage)));
         _open = true;
         _sender = Task.Run(SenderLoopAsync);
-        // The start message is queued after the sender starts, so it goes out before any frame or
-        // chat.
-        Enqueue(true, JsonSerializer.SerializeToUtf8Bytes(startMessage));
     }
 
     public bool IsOpen => _open;
