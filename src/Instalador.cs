@@ -10,14 +10,14 @@ namespace RemoteAgent;
 static class Instalador
 {
     /// <summary>Executavel na pasta fixa do programa instalado.</summary>
-    public static string ExeInstalado => Path.Combine(AgentConfig.InstallDir, "Suporte.exe");
+    public static string ExeInstalado => Path.Combine(AgentConfig.InstallDir, AgentConfig.ExeName);
 
     /// <summary>Marca da versao que esta instalada, lida sem rodar o exe de novo.</summary>
     private static string CarimboPath => Path.Combine(AgentConfig.InstallDir, "versao-instalada.txt");
 
     private static string CaminhoAtalho => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.StartMenu),
-        "Programs", "NorteRel Suporte.lnk");
+        "Programs", AgentConfig.ShortcutName + ".lnk");
 
     /// <summary>O processo atual e o que esta instalado? (caso em que ele e o destino e nao deve se copiar)</summary>
     public static bool RodandoInstalado
@@ -40,15 +40,13 @@ static class Instalador
     {
         if (RodandoInstalado) return AcaoDeInstalacao.Nenhuma;     // ja e o instalado: segue pra conectar
 
-        // Version of this executable, also written by Carimbar; it is compared with the stamp to
-        // choose between updating and opening the installed copy.
-        var doAqui = "2026.11.07-r1";
         if (!JaInstalado) return AcaoDeInstalacao.Instalar;
 
-        var lada = VersaoInstalada();
+        var instalada = VersaoInstalada();
         // A missing or empty stamp counts as out of date, so the installed copy is overwritten
-        // instead of opened.
-        if (lada == null || Atualizador.EhMaisNova(doAqui, lada))  // este e mais novo (ou o instalado nao tem carimbo)
+        // instead of opened. The version of this executable, also written by Carimbar, is compared
+        // with the stamp to choose between updating and opening the installed copy.
+        if (instalada == null || Atualizador.EhMaisNova(AgentConfig.Version, instalada))  // este e mais novo (ou o instalado nao tem carimbo)
             return AcaoDeInstalacao.Instalar;                       // atualiza a copia instalada com ele
 
         return AcaoDeInstalacao.AbrirInstalada;                    // o instalado nao e mais velho: abre ele
@@ -73,9 +71,9 @@ static class Instalador
         try
         {
             Directory.CreateDirectory(AgentConfig.InstallDir);
-            // Must match the version in QueFazer, or every run would see a different version and
-            // reinstall.
-            File.WriteAllText(CarimboPath, "2026.11.07-r1");
+            // The same version QueFazer compares with the stamp, so an installed copy of this
+            // version is opened, not reinstalled.
+            File.WriteAllText(CarimboPath, AgentConfig.Version);
         }
         catch { }
     }
