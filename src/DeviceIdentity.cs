@@ -29,12 +29,11 @@ internal sealed class DeviceIdentity : IDisposable
     public byte[] SignNonce(byte[] nonce) => _key.SignData(nonce, HashAlgorithmName.SHA256);
 
     /// <summary>Devolve null se não houver identidade salva ou se ela não puder ser lida.</summary>
-    public static DeviceIdentity TryLoad()
+    public static DeviceIdentity? TryLoad()
     {
         try
         {
-            // The signature says non-nullable, but this returns null. Callers must check for null.
-            if (!File.Exists(BlobPath)) return null!;
+            if (!File.Exists(BlobPath)) return null;
             // Blob layout: a 16-byte device GUID, then the PKCS#8 private key. DPAPI CurrentUser
             // means only this Windows user can decrypt it.
             var decrypted = ProtectedData.Unprotect(File.ReadAllBytes(BlobPath), null, DataProtectionScope.CurrentUser);
@@ -46,7 +45,7 @@ internal sealed class DeviceIdentity : IDisposable
             CryptographicOperations.ZeroMemory(decrypted);
             return new DeviceIdentity(id, ecdsa);
         }
-        catch { return null!; }
+        catch { return null; }
     }
 
     public static ECDsa CreateKeyPair() => ECDsa.Create(ECCurve.NamedCurves.nistP256);

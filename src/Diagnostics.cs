@@ -11,7 +11,7 @@ internal static class Diagnostics
     /// identity may be null (the device is not yet enrolled). Each reading is wrapped in Safe, so
     /// one failing probe does not stop the report.
     /// </summary>
-    public static async Task<string> CollectAsync(string baseUrl, DeviceIdentity identity, string log)
+    public static async Task<string> CollectAsync(string baseUrl, DeviceIdentity? identity, string log)
     {
         var sb = new StringBuilder();
         // Pads the key to 22 characters so the values line up in a column.

@@ -8,7 +8,7 @@ public class PortalTests(PortalLocal portal) : IClassFixture<PortalLocal>
     public async Task Cadastro_guarda_a_identidade_e_o_token_vale_uma_vez()
     {
         using var identidade = await Program.CadastrarAsync(portal.BaseUrl, "T1");
-        Assert.Equal(identidade.DeviceId, DeviceIdentity.TryLoad().DeviceId);
+        Assert.Equal(identidade.DeviceId, DeviceIdentity.TryLoad()!.DeviceId);
 
         var erro = await Assert.ThrowsAsync<InvalidOperationException>(() => Program.CadastrarAsync(portal.BaseUrl, "T1"));
         Assert.StartsWith("Token inválido ou expirado", erro.Message);
@@ -18,7 +18,7 @@ public class PortalTests(PortalLocal portal) : IClassFixture<PortalLocal>
     public async Task Autenticacao_devolve_token_e_canais()
     {
         (await Program.CadastrarAsync(portal.BaseUrl, "T2")).Dispose();
-        using var identidade = DeviceIdentity.TryLoad();
+        using var identidade = DeviceIdentity.TryLoad()!;
         var (token, canais) = await new DeviceClient(portal.BaseUrl).AuthenticateAsync(identidade);
         Assert.NotEmpty(token);
         Assert.Equal(["suporte"], canais);
@@ -48,7 +48,7 @@ public class PortalTests(PortalLocal portal) : IClassFixture<PortalLocal>
     [Fact]
     public async Task Diagnostico_sem_cadastro_e_sem_portal_diz_o_que_falta()
     {
-        var relatorio = await Diagnostics.CollectAsync("http://127.0.0.1:1", null!, "");
+        var relatorio = await Diagnostics.CollectAsync("http://127.0.0.1:1", null, "");
         Assert.Contains("(não cadastrado)", relatorio);
         Assert.Matches(@"HTTPS \(portal\)\s*: FALHOU", relatorio);
         Assert.Matches(@"Hub \(espera 401\)\s*: FALHOU", relatorio);
