@@ -51,10 +51,10 @@ internal static class Diagnostics
         sb.AppendLine();
         sb.AppendLine("--- Rede ---");
         Row("Proxy configurado", Safe(() => DescribeProxy(baseUrl)));
-        sb.AppendLine((await ProbeAsync(baseUrl, "/", "HTTPS (portal)").ConfigureAwait(false)));
+        sb.AppendLine(await ProbeAsync(baseUrl, "/", "HTTPS (portal)").ConfigureAwait(false));
         // Without a token, the hub negotiate endpoint should answer 401. A 401 here therefore
         // shows the hub is reachable.
-        sb.AppendLine((await ProbeAsync(baseUrl, "/hub/signaling/negotiate", "Hub (espera 401)").ConfigureAwait(false)));
+        sb.AppendLine(await ProbeAsync(baseUrl, "/hub/signaling/negotiate", "Hub (espera 401)").ConfigureAwait(false));
 
         sb.AppendLine();
         sb.AppendLine("--- Log da sessão ---");
