@@ -25,16 +25,16 @@ internal static class CodeSignature
     private const uint Safer = 0x00000100;        // WTD_SAFER_FLAG
 
     // HRESULTs de WinVerifyTrust.
-    private const int TrustEBadDigest = unchecked((int)0x80096010);            // -2146869232
+    private const int TrustEBadDigest = unchecked((int)0x80096010);            // TRUST_E_BAD_DIGEST
     private const int TrustENosignature = unchecked((int)0x800B0100);          // TRUST_E_NOSIGNATURE
-    private const int CertEUntrustedroot = unchecked((int)0x800B0109);         // -2146762487
-    private const int CertEExpired = unchecked((int)0x800B0101);               // -2146762495
-    private const int CertERevoked = unchecked((int)0x800B010C);               // -2146762484
-    private const int TrustEExplicitDistrust = unchecked((int)0x800B0111);     // -2146762479
-    private const int TrustESubjectNotTrusted = unchecked((int)0x800B0004);    // -2146762748
-    private const int CertERevocationFailure = unchecked((int)0x800B010E);     // -2146762482
-    private const int CryptERevocationOffline = unchecked((int)0x80092013);    // -2146885613
-    private const int CryptENoRevocationCheck = unchecked((int)0x80092012);    // -2146885614
+    private const int CertEUntrustedroot = unchecked((int)0x800B0109);         // CERT_E_UNTRUSTEDROOT
+    private const int CertEExpired = unchecked((int)0x800B0101);               // CERT_E_EXPIRED
+    private const int CertERevoked = unchecked((int)0x800B010C);               // CERT_E_REVOKED
+    private const int TrustEExplicitDistrust = unchecked((int)0x800B0111);     // TRUST_E_EXPLICIT_DISTRUST
+    private const int TrustESubjectNotTrusted = unchecked((int)0x800B0004);    // TRUST_E_SUBJECT_NOT_TRUSTED
+    private const int CertERevocationFailure = unchecked((int)0x800B010E);     // CERT_E_REVOCATION_FAILURE
+    private const int CryptERevocationOffline = unchecked((int)0x80092013);    // CRYPT_E_REVOCATION_OFFLINE
+    private const int CryptENoRevocationCheck = unchecked((int)0x80092012);    // CRYPT_E_NO_REVOCATION_CHECK
 
     /// <summary>
     /// Confere se o arquivo tem assinatura Authenticode válida, confiável nesta
