@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace RemoteAgent;
 
 /// <summary>
-/// WebSocket pro přenos nahrávky na backend (zprávy start/frame/chat/end).
+/// WebSocket que leva a gravação ao backend (mensagens start/frame/chat/end).
 /// </summary>
 sealed class RecorderClient : IAsyncDisposable
 {
